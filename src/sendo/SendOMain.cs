@@ -1,0 +1,11 @@
+namespace sendo
+{
+    class SendOMain
+    {
+        static void Main(string[] args)
+        {
+            SendOExecute ex = new SendOExecute();
+            ex.Execute();
+        }
+    }
+}
