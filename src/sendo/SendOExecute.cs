@@ -20,7 +20,7 @@ namespace sendo
         }
 
         private ILog log = LogManager.GetLogger(typeof(SendOExecute));
-        public string TEMP_DIR = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"temp\";
+        public string TEMP_DIR = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"temp/";
 
         /// <summary>
         /// 実行する
@@ -205,7 +205,7 @@ namespace sendo
             DateTime cDate = DateTime.Now.ToLocalTime();
 
             // tempディレクトリ
-            string strTempDir = TEMP_DIR + cDate.ToString("yyyyMMddHHmmss") + @"\";
+            string strTempDir = TEMP_DIR + cDate.ToString("yyyyMMddHHmmss") + @"/";
 
             DataTable dt_csvdata = CreateCSVTable();
 

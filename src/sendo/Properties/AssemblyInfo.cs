@@ -1,0 +1,2 @@
+// log4netの設定をApp.config(SendO.dll.config)から読み込む
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
