@@ -71,7 +71,7 @@ namespace sendo.Tests
             return Directory.GetFiles(MailDir).Except(before).ToArray();
         }
 
-        private static string Attachment(string mail, string pattern)
+        private static string Find(string mail, string pattern)
         {
             return Regex.Match(mail, pattern).Groups[1].Value;
         }
@@ -92,11 +92,11 @@ namespace sendo.Tests
 
             string mail = File.ReadAllText(Assert.Single(mails));
             Assert.Equal(new[] { "sato@localhost", "yamada@localhost" },
-                Attachment(mail, @"X-Envelope-To: ([^\r\n]*)").Split(", ").OrderBy(a => a));
+                Find(mail, @"X-Envelope-To: ([^\r\n]*)").Split(", ").OrderBy(a => a));
             Assert.Equal("対応履歴30日_Alert_" + DateTime.Now.ToString("yyyyMMdd") + ".csv",
-                Encoding.UTF8.GetString(Convert.FromBase64String(Attachment(mail, @"name=""=\?utf-8\?B\?([^?]*)\?="""))));
+                Encoding.UTF8.GetString(Convert.FromBase64String(Find(mail, @"name=""=\?utf-8\?B\?([^?]*)\?="""))));
             string csv = Encoding.GetEncoding("shift_jis").GetString(Convert.FromBase64String(
-                Regex.Replace(Attachment(mail, @"Content-Disposition: attachment\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)"), @"\s", "")));
+                Regex.Replace(Find(mail, @"Content-Disposition: attachment\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)"), @"\s", "")));
             string[][] rows = csv.TrimEnd('\n').Split('\n')
                 .Select(l => Regex.Matches(l, @"""((?:[^""]|"""")*)""").Select(m => m.Groups[1].Value.Replace("\"\"", "\"")).ToArray())
                 .ToArray();
