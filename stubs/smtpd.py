@@ -1,10 +1,11 @@
 # SMTP サーバーの代替 (スタブ)。aiosmtpd で localhost に立ち、STARTTLS と AUTH を求める。
 # AUTH は src/sendo/SendO.ini の MailUser/MailPass だけを通し、受けたメールは
-# 1 通 1 ファイルで stubs/run/mail/ に置く (先頭行 X-Envelope-To: に BCC を含む宛先)。
+# 1 通 1 ファイルで stubs/run/mail/ に置く (先頭の X-Envelope-To: に BCC を含む宛先)。
 # 起動: /usr/bin/python3 stubs/smtpd.py (stubs/run/cert.pem と key.pem が要る)
 import configparser
 import os
 import ssl
+import itertools
 import threading
 import time
 
@@ -40,13 +41,11 @@ class AuthController(Controller):
 
 
 class Handler:
-    count = 0
-    lock = threading.Lock()
+    # handle_DATA はサーバーのイベントループ 1 本で動くので、番号に排他は要らない
+    count = itertools.count(1)
 
     async def handle_DATA(self, server, session, envelope):
-        with Handler.lock:
-            Handler.count += 1
-            name = "%s-%d-%d.eml" % (time.strftime("%Y%m%d%H%M%S"), os.getpid(), Handler.count)
+        name = "%s-%d-%d.eml" % (time.strftime("%Y%m%d%H%M%S"), os.getpid(), next(self.count))
         head = "X-Envelope-From: %s\r\nX-Envelope-To: %s\r\n" % (envelope.mail_from, ", ".join(envelope.rcpt_tos))
         with open(os.path.join(MAIL, name), "wb") as f:
             f.write(head.encode() + envelope.original_content)
