@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Diagnostics;
@@ -35,10 +36,15 @@ namespace sendo
 
                 while ((lineData = sr.ReadLine()) != null)
                 {
+                    // ""でくくった項目の中の改行は次の行とつなげる
+                    while (lineData.Split('"').Length % 2 == 0 && sr.Peek() >= 0)
+                    {
+                        lineData += "\n" + sr.ReadLine();
+                    }
 
                     if (isTitleRow)
                     {
-                        csv_head = lineData.Split(','); // ’,’だけでCSV分
+                        csv_head = CsvSplit(lineData); // ""でくくった項目の’,’では分けない
 
                         for (int i = 0; i < csv_head.Length; i++)
                         {
@@ -50,7 +56,7 @@ namespace sendo
                     }
                     else
                     {
-                        string[] csv_data = lineData.Split(',');
+                        string[] csv_data = CsvSplit(lineData);
                         DataRow dr = dt.NewRow();// 行を準備
 
                         for (int i = 0; i < csv_data.Length; i++)
@@ -148,6 +154,44 @@ namespace sendo
             str = str.Replace("\"", "\"\"");
 
             return str;
+        }
+
+        /// <summary>
+        /// CSV形式の1行を項目に分ける（""でくくった項目の,と""を戻す）
+        /// </summary>
+        /// <param name="line"></param>
+        /// <returns></returns>
+        public static string[] CsvSplit(string line)
+        {
+            List<string> items = new List<string>();
+            StringBuilder sb = new StringBuilder();
+            bool inQuote = false;
+
+            for (int i = 0; i < line.Length; i++)
+            {
+                if (line[i] == '"' && inQuote && i + 1 < line.Length && line[i + 1] == '"')
+                {
+                    //""を"とする
+                    sb.Append('"');
+                    i++;
+                }
+                else if (line[i] == '"')
+                {
+                    inQuote = !inQuote;
+                }
+                else if (line[i] == ',' && !inQuote)
+                {
+                    items.Add(sb.ToString());
+                    sb.Clear();
+                }
+                else
+                {
+                    sb.Append(line[i]);
+                }
+            }
+            items.Add(sb.ToString());
+
+            return items.ToArray();
         }
     }
 }

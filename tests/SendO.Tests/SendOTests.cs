@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -79,7 +80,7 @@ namespace sendo.Tests
         [Fact]
         public void Job_MailsOverdueHotelsAsShiftJisCsvToFlaggedEmployees()
         {
-            Seed("(100, 10, '2020-01-02 03:04', 1, 3, 1, 23, 2, 2, 0, 5, 1, '訪問済み, \"要連絡\"', 0),"
+            Seed("(100, 10, '2020-01-02 03:04', 1, 3, 1, 23, 2, 2, 0, 5, 1, E'訪問済み, \"要連絡\"\\n再訪予定', 0),"
                + " (110, 11, '2019-05-01 10:00', 1, 1, 1, 1, 1, 0, 0, NULL, NULL, NULL, 0),"
                + " (111, 11, '2020-02-01 09:30', 2, 7, 3, 99, 99, 0, 3, NULL, NULL, NULL, 0),"
                + " (120, 12, '2020-01-01 00:00', 1, 1, 1, 1, 1, 0, 0, NULL, NULL, NULL, 0),"
@@ -95,20 +96,20 @@ namespace sendo.Tests
                 Find(mail, @"X-Envelope-To: ([^\r\n]*)").Split(", ").OrderBy(a => a));
             Assert.Equal("対応履歴30日_Alert_" + DateTime.Now.ToString("yyyyMMdd") + ".csv",
                 Encoding.UTF8.GetString(Convert.FromBase64String(Find(mail, @"name=""=\?utf-8\?B\?([^?]*)\?="""))));
-            string csv = Encoding.GetEncoding("shift_jis").GetString(Convert.FromBase64String(
+            File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "mailed.csv"), Convert.FromBase64String(
                 Regex.Replace(Find(mail, @"Content-Disposition: attachment\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)"), @"\s", "")));
-            string[][] rows = csv.TrimEnd('\n').Split('\n')
-                .Select(l => Regex.Matches(l, @"""((?:[^""]|"""")*)""").Select(m => m.Groups[1].Value.Replace("\"\"", "\"")).ToArray())
-                .ToArray();
+            DataTable csv = CSVUtil.readCsv(AppContext.BaseDirectory, "mailed.csv");
+            string[][] rows = csv.Rows.Cast<DataRow>().Select(r => r.ItemArray.Select(v => v.ToString()).ToArray()).ToArray();
 
-            Assert.Equal(4, rows.Length);
+            Assert.Equal(3, rows.Length);
             Assert.Equal(new[] { "ホテルID", "ホテル名", "対応履歴ID", "最終対応日時", "担当名", "群分類", "顧客分類", "対象コード", "対応分類",
-                "対応コード", "戦略コード", "同行者１", "同行者２", "対象サービス", "プラン名称", "対応詳細", "顧客の痛点", "顧客要望と営業判断", "次回アクションと期限" }, rows[0]);
+                "対応コード", "戦略コード", "同行者１", "同行者２", "対象サービス", "プラン名称", "対応詳細", "顧客の痛点", "顧客要望と営業判断", "次回アクションと期限" },
+                csv.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "10", "ホテル東京", "100", "2020/01/02 03:04", "山田太郎", "東日本群", "分類S", "ＧＭ", "商談", "新商品の提案",
-                "高価値戦略（3000万超）", "佐藤花子", "なし", "HUBメーカー", "HX-100", "訪問済み, \"要連絡\"", "", "", "" }, rows[1]);
+                "高価値戦略（3000万超）", "佐藤花子", "なし", "HUBメーカー", "HX-100", "訪問済み, \"要連絡\"\n再訪予定", "", "", "" }, rows[0]);
             Assert.Equal(new[] { "11", "ホテル大阪", "111", "2020/02/01 09:30", "佐藤花子", "東日本群", "分類K", "一般社員", "商談外", "その他",
-                "その他", "なし", "鈴木一郎", "", "", "", "", "", "" }, rows[2]);
-            Assert.Equal(new[] { "14", "140" }, new[] { rows[3][0], rows[3][2] });
+                "その他", "なし", "鈴木一郎", "", "", "", "", "", "" }, rows[1]);
+            Assert.Equal(new[] { "14", "140" }, new[] { rows[2][0], rows[2][2] });
             Assert.Empty(Directory.GetFileSystemEntries(TempDir));
         }
 
