@@ -292,10 +292,10 @@ namespace sendo
             StringBuilder sbMailBody = new StringBuilder();
             sbMailBody.Append(cDate.ToString("yyyy年MM月dd日") + "　対応履歴30日アラート");
 
-            String[] CC = new string[1];
-            CC[0] = strTempDir + strCSV;
+            String[] strAttach = new string[1];
+            strAttach[0] = strTempDir + strCSV;
 
-            mailMgr.SendMail(null, sb.ToString(), sbMailBody.ToString(), null, strMailTo, CC, this.IniValues);
+            mailMgr.SendMail(null, sb.ToString(), sbMailBody.ToString(), null, strMailTo, strAttach, this.IniValues);
 
                  // フォルダ削除
             if (Directory.Exists(strTempDir))
