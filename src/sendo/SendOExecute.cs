@@ -245,29 +245,29 @@ namespace sendo
                 dt_csvdata.Rows.Add(data);
             }
 
-            DataRow dataind = dt_csvdata.NewRow();
+            DataRow dataHead = dt_csvdata.NewRow();
 
-            int csvDateIndex = 0;
-            dataind[csvDateIndex++] = "ホテルID";
-            dataind[csvDateIndex++] = "ホテル名";
-            dataind[csvDateIndex++] = "対応履歴ID";
-            dataind[csvDateIndex++] = "最終対応日時";
-            dataind[csvDateIndex++] = "担当名";
-            dataind[csvDateIndex++] = "群分類";
-            dataind[csvDateIndex++] = "顧客分類";
-            dataind[csvDateIndex++] = "対象コード";
-            dataind[csvDateIndex++] = "対応分類";
-            dataind[csvDateIndex++] = "対応コード";
-            dataind[csvDateIndex++] = "戦略コード";
-            dataind[csvDateIndex++] = "同行者１";
-            dataind[csvDateIndex++] = "同行者２";
-            dataind[csvDateIndex++] = "対象サービス";
-            dataind[csvDateIndex++] = "プラン名称";
-            dataind[csvDateIndex++] = "対応詳細";
-            dataind[csvDateIndex++] = "顧客の痛点";
-            dataind[csvDateIndex++] = "顧客要望と営業判断";
-            dataind[csvDateIndex++] = "次回アクションと期限";
-            dt_csvdata.Rows.InsertAt(dataind, 0);
+            int csvColumnIndex = 0;
+            dataHead[csvColumnIndex++] = "ホテルID";
+            dataHead[csvColumnIndex++] = "ホテル名";
+            dataHead[csvColumnIndex++] = "対応履歴ID";
+            dataHead[csvColumnIndex++] = "最終対応日時";
+            dataHead[csvColumnIndex++] = "担当名";
+            dataHead[csvColumnIndex++] = "群分類";
+            dataHead[csvColumnIndex++] = "顧客分類";
+            dataHead[csvColumnIndex++] = "対象コード";
+            dataHead[csvColumnIndex++] = "対応分類";
+            dataHead[csvColumnIndex++] = "対応コード";
+            dataHead[csvColumnIndex++] = "戦略コード";
+            dataHead[csvColumnIndex++] = "同行者１";
+            dataHead[csvColumnIndex++] = "同行者２";
+            dataHead[csvColumnIndex++] = "対象サービス";
+            dataHead[csvColumnIndex++] = "プラン名称";
+            dataHead[csvColumnIndex++] = "対応詳細";
+            dataHead[csvColumnIndex++] = "顧客の痛点";
+            dataHead[csvColumnIndex++] = "顧客要望と営業判断";
+            dataHead[csvColumnIndex++] = "次回アクションと期限";
+            dt_csvdata.Rows.InsertAt(dataHead, 0);
 
             //末尾フォルダが存在していない場合は手前もろとも生成される
             if (!Directory.Exists(strTempDir))
