@@ -21,7 +21,7 @@ namespace sendo
             {
                 if (aryArrayList[i, 0].Equals(strIndexValue))
                 {
-                    strReturn = aryArrayList[i, 1].ToString();
+                    strReturn = aryArrayList[i, 1];
                     break;
                 }
             }

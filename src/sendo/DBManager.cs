@@ -55,7 +55,7 @@ namespace sendo
                 _command.CommandType = CommandType.Text;
                 _command.Transaction = _trans;
 
-                _command.CommandText = sql.ToString();
+                _command.CommandText = sql;
                 NpgsqlDataAdapter adapter = new NpgsqlDataAdapter();
                 adapter.SelectCommand = _command;
                 DataSet ds = new DataSet();

@@ -202,7 +202,7 @@ namespace sendo
                 return;
             }
 
-            DateTime cDate = DateTime.Now.ToLocalTime();
+            DateTime cDate = DateTime.Now;
 
             // tempディレクトリ
             string strTempDir = TEMP_DIR + cDate.ToString("yyyyMMddHHmmss") + @"/";
